@@ -80,7 +80,7 @@ internal class Setup : Form
         new Thread(Run) { IsBackground = true }.Start();
     }
 
-    private void Ui(System.Action action)
+    private void Ui(Action action)
     {
         // BeginInvoke posts to the UI thread without waiting, so the worker thread never blocks on
         // the form.
