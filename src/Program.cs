@@ -14,7 +14,7 @@ internal static class SetupConfig
 {
     public static readonly string HubUrl = Environment.GetEnvironmentVariable("ZENVENIX_HUB_URL") ?? "https://connect.hub.example";
     public const string Version = "0.12.1";
-    public const string ZipFileName = "zenvenix-connect-agent-v0.12.1.zip";
+    public const string ZipFileName = "zenvenix-connect-agent-v" + Version + ".zip";
     public static readonly string ZipSha256 = Environment.GetEnvironmentVariable("ZENVENIX_ZIP_SHA256") ?? "9b283494320c9b53644c2538d434690052282614a3769a60b8e03031eae0333c";
 }
 
